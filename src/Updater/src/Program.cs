@@ -23,7 +23,7 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
             else
             {
                 string bpPath = ResourceUtility.GetBuddyProfileStorePath();
-                string finalPath = bpPath + "\\" + ConfigurationLoader.CONFILE_FILE;
+                string finalPath = Path.Combine(bpPath, ConfigurationLoader.CONFILE_FILE);
                 if (!File.Exists(finalPath))
                 {
                     File.Copy(ConfigurationLoader.CONFILE_FILE, finalPath);
