@@ -1,24 +1,62 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Threading;
 using Xunit;
 
 using com.talnelin.MotorBuddy.BuddyUpdater;
 using com.talnelin.MotorBuddy.Model;
 using com.talnelin.MotorBuddy.Utility;
 
-// The tests share one HOME (the registry and the profile folder); they run one at a time.
+// The tests share one HOME (the registry and the profile folder) and one update server; they run one at a time.
 public class UpdaterTests
 {
-    private static readonly string s_shippedConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationLoader.CONFILE_FILE);
+    private static readonly string s_outDir = AppDomain.CurrentDomain.BaseDirectory;
+    private static readonly string s_serverDir = Path.Combine(s_outDir, "update-server");
+    private static readonly string s_shippedConfig = Path.Combine(s_outDir, ConfigurationLoader.CONFILE_FILE);
     private static readonly string s_profileConfig = Path.Combine(ResourceUtility.GetBuddyProfileStorePath(), ConfigurationLoader.CONFILE_FILE);
+    private static readonly string s_installerLine = "update.exe (stand-in) ran\n";
+    private static readonly string s_managerLine = "i-BuddyManager.exe (stand-in) ran\n";
+    private static int s_requests;
 
-    // A folder of its own holding Updater.exe, and the shipped configuration when withConfig.
+    // The update server of homepage_update: serves the files of stubs/update-server and counts the requests.
+    static UpdaterTests()
+    {
+        HttpListener listener = new HttpListener();
+        listener.Prefixes.Add("http://localhost:18080/");
+        listener.Start();
+        Thread server = new Thread(() =>
+        {
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                Interlocked.Increment(ref s_requests);
+                string file = Path.Combine(s_serverDir, Path.GetFileName(context.Request.Url.AbsolutePath));
+                if (File.Exists(file))
+                {
+                    byte[] content = File.ReadAllBytes(file);
+                    context.Response.OutputStream.Write(content, 0, content.Length);
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+                context.Response.Close();
+            }
+        });
+        server.IsBackground = true;
+        server.Start();
+    }
+
+    // A folder of its own holding Updater.exe and the manager stand-in, and the shipped configuration when withConfig.
     private static string Install(bool withConfig)
     {
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         Directory.CreateDirectory(dir);
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater.exe"), Path.Combine(dir, "Updater.exe"));
+        File.Copy(Path.Combine(s_outDir, "Updater.exe"), Path.Combine(dir, "Updater.exe"));
+        File.Copy(Path.Combine(s_serverDir, "update.exe"), Path.Combine(dir, "i-BuddyManager.exe"));
         if (withConfig)
         {
             File.Copy(s_shippedConfig, Path.Combine(dir, ConfigurationLoader.CONFILE_FILE));
@@ -41,6 +79,17 @@ public class UpdaterTests
         }
     }
 
+    private static byte[] ProfileEntry(string entryName)
+    {
+        using (ZipArchive zip = ZipFile.OpenRead(s_profileConfig))
+        using (MemoryStream content = new MemoryStream())
+        {
+            zip.GetEntry(entryName).Open().CopyTo(content);
+            return content.ToArray();
+        }
+    }
+
+    // Job 1.
     [Fact]
     public void StartCopiesShippedConfigurationIntoProfileUnlessActivated()
     {
@@ -67,13 +116,71 @@ public class UpdaterTests
         Assert.Equal("1", RegistryAccess.GetStringRegistryValue("Activate", null));
     }
 
+    // Jobs 2 and 5: a newer package is installed, the manager started, and the next 30 days go without a check.
     [Fact]
-    public void KnownDeviceGetsLocalModelDefinition()
+    public void UpdateCheckRunsNewerInstallerThenStartsManagerAndWaitsThirtyDays()
+    {
+        RegistryAccess.SetStringRegistryValue("Version", "1.0");
+        RegistryAccess.SetStringRegistryValue("LastUpdateTime", "");
+        string dir = Install(true);
+
+        Assert.Equal(s_installerLine + s_managerLine, Run(dir));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(s_serverDir, "update.exe")), File.ReadAllBytes(Path.Combine(dir, "update.exe")));
+        Assert.True(DateTime.Now - DateTime.Parse(RegistryAccess.GetStringRegistryValue("LastUpdateTime", "")) < TimeSpan.FromMinutes(2));
+
+        int requests = s_requests;
+        Assert.Equal(s_managerLine, Run(dir));
+        Assert.Equal(requests, s_requests);
+    }
+
+    // Job 3, and job 2 without an installed version: the definitions are refreshed, but no package is fetched.
+    [Fact]
+    public void CheckWithoutInstalledVersionRefreshesModelDefinitionsOnly()
+    {
+        RegistryAccess.SetStringRegistryValue("Version", "");
+        RegistryAccess.SetStringRegistryValue("LastUpdateTime", "");
+        RegistryAccess.SetStringRegistryValue("Activate", "0");
+        string dir = Install(true);
+
+        Assert.Equal(s_managerLine, Run(dir));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(s_serverDir, "ibuddy.xml")), ProfileEntry("ibuddy.xml"));
+        Assert.False(File.Exists(Path.Combine(dir, "update.exe")));
+        Assert.Equal("", RegistryAccess.GetStringRegistryValue("LastUpdateTime", null));
+    }
+
+    // Job 4, in this process: the first use of ConfigurationLoader here reads the shipped definitions.
+    [Fact]
+    public void ModelDefinitionIsLocalUnlessForcedAndUnknownDevicesAreIgnored()
     {
         File.Copy(s_shippedConfig, s_profileConfig, true);
-        BuddyModelDef def = new Updater().GetModelDefinition("1130", "0001", false);
-        Assert.Equal("ibuddy", def.ModelId);
-        Assert.Equal(0, def.Version.CompareTo(new BuddyVersion("1.0")));
+        Updater updater = new Updater();
+        BuddySettings settings = ConfigurationLoader.GetBuddySettings();
+
+        Assert.Equal(0, updater.GetModelDefinition("1130", "0001", false).Version.CompareTo(new BuddyVersion("1.0")));
+        Assert.Equal(0, updater.GetModelDefinition("1130", "0001", true).Version.CompareTo(new BuddyVersion("1.1")));
+        Assert.Equal(0, settings.GetBuddyModelDef("1130", "0001").Version.CompareTo(new BuddyVersion("1.1")));
+
+        BuddyModelDef serverOnly = updater.GetModelDefinition("1130", "0002", true);
+        Assert.Equal("ibuddy2", serverOnly.ModelId);
+        Assert.Same(serverOnly, settings.GetBuddyModelDef("1130", "0002"));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(s_serverDir, "ibuddy2.xml")), ProfileEntry("ibuddy2.xml"));
+
+        Assert.Null(updater.GetModelDefinition("1130", "0099", true));
+        Assert.Contains("0099", LocalUpdateSettings.GetSettings().IgnoredDevicePIDList);
+        Assert.Null(updater.GetModelDefinition("1130", "0099", false));
+    }
+
+    // Job 6.
+    [Fact]
+    public void UpdateSettingsComeFromResourceAndRegistry()
+    {
+        Assert.Equal("http://localhost:18080/UpdateSettings.xml", LocalUpdateSettings.GetSettings().UpdateUrl);
+        DateTime checkTime = new DateTime(2026, 1, 2, 3, 4, 0);
+        LocalUpdateSettings.GetSettings().LastUpdateTime = checkTime;
+        LocalUpdateSettings.GetSettings().Save();
+        LocalUpdateSettings.GetSettings().LastUpdateTime = DateTime.MinValue;
+        LocalUpdateSettings.GetSettings().Load();
+        Assert.Equal(checkTime, LocalUpdateSettings.GetSettings().LastUpdateTime);
     }
 
     [Fact]
