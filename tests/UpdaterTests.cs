@@ -134,13 +134,27 @@ public class UpdaterTests
     }
 
     // Job 3, and job 2 without an installed version: the definitions are refreshed, but no package is fetched.
+    // A device the server does not list, ahead of the shipped one, is passed over.
     [Fact]
     public void CheckWithoutInstalledVersionRefreshesModelDefinitionsOnly()
     {
         RegistryAccess.SetStringRegistryValue("Version", "");
         RegistryAccess.SetStringRegistryValue("LastUpdateTime", "");
-        RegistryAccess.SetStringRegistryValue("Activate", "0");
+        RegistryAccess.SetStringRegistryValue("Activate", "1");
         string dir = Install(true);
+        File.Delete(s_profileConfig);
+        using (ZipArchive profile = ZipFile.Open(s_profileConfig, ZipArchiveMode.Create))
+        using (ZipArchive shipped = ZipFile.OpenRead(s_shippedConfig))
+        {
+            using (StreamWriter writer = new StreamWriter(profile.CreateEntry("other.xml").Open()))
+            {
+                writer.Write("<buddyModelDefSet><buddyModelDef modelId=\"other\" vid=\"1130\" pid=\"0099\" version=\"1.0\"/></buddyModelDefSet>");
+            }
+            using (Stream entry = profile.CreateEntry("ibuddy.xml").Open())
+            {
+                shipped.GetEntry("ibuddy.xml").Open().CopyTo(entry);
+            }
+        }
 
         Assert.Equal(s_managerLine, Run(dir));
         Assert.Equal(File.ReadAllBytes(Path.Combine(s_serverDir, "ibuddy.xml")), ProfileEntry("ibuddy.xml"));

@@ -125,7 +125,8 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
             }
             foreach (BuddyModelDef localDef in ConfigurationLoader.GetBuddySettings().BuddyModelDefinitions)
             {
-                if (!UpdateInfoOnServer.GetSettings().IsDeviceDefUpToDate(localDef.VendorId, localDef.ProductId, localDef.Version))
+                if (UpdateInfoOnServer.GetSettings().IsRecognizedDevice(localDef.VendorId, localDef.ProductId)
+                    && !UpdateInfoOnServer.GetSettings().IsDeviceDefUpToDate(localDef.VendorId, localDef.ProductId, localDef.Version))
                 {
                     this.GetModelDefinition(localDef.VendorId, localDef.ProductId, true);
                 }
