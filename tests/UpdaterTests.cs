@@ -15,8 +15,8 @@ public class UpdaterTests
 {
     private static readonly string s_outDir = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string s_serverDir = Path.Combine(s_outDir, "update-server");
-    private static readonly string s_shippedConfig = Path.Combine(s_outDir, ConfigurationLoader.CONFILE_FILE);
-    private static readonly string s_profileConfig = Path.Combine(ResourceUtility.GetBuddyProfileStorePath(), ConfigurationLoader.CONFILE_FILE);
+    private static readonly string s_shippedConfig = Path.Combine(s_outDir, ConfigurationLoader.CONFIG_FILE);
+    private static readonly string s_profileConfig = Path.Combine(ResourceUtility.GetBuddyProfileStorePath(), ConfigurationLoader.CONFIG_FILE);
     private static readonly string s_installerLine = "update.exe (stand-in) ran\n";
     private static readonly string s_managerLine = "i-BuddyManager.exe (stand-in) ran\n";
     private static int s_requests;
@@ -59,7 +59,7 @@ public class UpdaterTests
         File.Copy(Path.Combine(s_serverDir, "update.exe"), Path.Combine(dir, "i-BuddyManager.exe"));
         if (withConfig)
         {
-            File.Copy(s_shippedConfig, Path.Combine(dir, ConfigurationLoader.CONFILE_FILE));
+            File.Copy(s_shippedConfig, Path.Combine(dir, ConfigurationLoader.CONFIG_FILE));
         }
         return dir;
     }

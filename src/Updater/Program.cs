@@ -16,17 +16,17 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
         static void Main()
         {
             // Copy configuration file to folder.
-            if (!File.Exists(ConfigurationLoader.CONFILE_FILE))
+            if (!File.Exists(ConfigurationLoader.CONFIG_FILE))
             {
                 Environment.Exit(0);
             }
             else
             {
                 string bpPath = ResourceUtility.GetBuddyProfileStorePath();
-                string finalPath = Path.Combine(bpPath, ConfigurationLoader.CONFILE_FILE);
+                string finalPath = Path.Combine(bpPath, ConfigurationLoader.CONFIG_FILE);
                 if (!File.Exists(finalPath))
                 {
-                    File.Copy(ConfigurationLoader.CONFILE_FILE, finalPath);
+                    File.Copy(ConfigurationLoader.CONFIG_FILE, finalPath);
                     RegistryAccess.SetStringRegistryValue("Activate", "1");
                 }
                 else
@@ -34,7 +34,7 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
                     string activatedStatus = RegistryAccess.GetStringRegistryValue("Activate", "0");
                     if (activatedStatus.Equals("0"))
                     {
-                        File.Copy(ConfigurationLoader.CONFILE_FILE, finalPath, true);
+                        File.Copy(ConfigurationLoader.CONFIG_FILE, finalPath, true);
                         RegistryAccess.SetStringRegistryValue("Activate", "1");
                     }
                 }

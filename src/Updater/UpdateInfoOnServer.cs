@@ -15,7 +15,7 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
 
         Dictionary<string, UpdateInfo> m_packageVersionDictionary;
 
-        private static UpdateInfoOnServer m_instance;
+        private static UpdateInfoOnServer s_instance;
 
         private UpdateInfoOnServer()
         {
@@ -26,11 +26,11 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
 
         internal static UpdateInfoOnServer GetSettings()
         {
-            if (m_instance == null)
+            if (s_instance == null)
             {
-                m_instance = new UpdateInfoOnServer();
+                s_instance = new UpdateInfoOnServer();
             }
-            return m_instance;
+            return s_instance;
         }
 
         internal bool IsRecognizedDevice(string vid, string pid)

@@ -46,18 +46,18 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
             }
             BuddyModelDef result = null;
             BuddySettings bsLocal = ConfigurationLoader.GetBuddySettings();
-            BuddyModelDef localVersion = ConfigurationLoader.GetBuddySettings().GetBuddyModelDef(vid, pid);
-            if (localVersion != null)
+            BuddyModelDef localDef = ConfigurationLoader.GetBuddySettings().GetBuddyModelDef(vid, pid);
+            if (localDef != null)
             {
                 if (!isForcedCheckFromServer)
                 {
-                    return localVersion;
+                    return localDef;
                 }
             }
             BuddyVersion localVersionNumber;
-            if (localVersion != null)
+            if (localDef != null)
             {
-                localVersionNumber = localVersion.Version;
+                localVersionNumber = localDef.Version;
             }
             else
             {
@@ -208,8 +208,8 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
             }
             catch { }
 
-            string imbPath = RegistryAccess.GetStringRegistryValue("Version", null);
-            BuddyVersion currentVersionNumber = new BuddyVersion(imbPath);
+            string installedVersion = RegistryAccess.GetStringRegistryValue("Version", null);
+            BuddyVersion currentVersionNumber = new BuddyVersion(installedVersion);
             if (currentVersionNumber.Major == 0 && currentVersionNumber.Minor == 0)
             {
                 return -1;
@@ -222,12 +222,12 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
                     try
                     {
                         byte[] result = wc.DownloadData(UpdateInfoOnServer.GetSettings().GetNewPackageUrl("ibuddycore", new BuddyVersion()));
-                        string tempPath1 = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), s_updateFilePath);
-                        using (FileStream fs = new FileStream(tempPath1, FileMode.Create))
+                        string updatePath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), s_updateFilePath);
+                        using (FileStream fs = new FileStream(updatePath, FileMode.Create))
                         {
                             fs.Write(result, 0, result.Length);
                         }
-                        ProcessStartInfo psi = new ProcessStartInfo(tempPath1);
+                        ProcessStartInfo psi = new ProcessStartInfo(updatePath);
                         psi.UseShellExecute = false;
                         Process p = Process.Start(psi);
                         p.WaitForExit();
@@ -258,8 +258,8 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
         {
             try
             {
-                string tempPath1 = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), s_iBuddyProgramPath);
-                ProcessStartInfo psi = new ProcessStartInfo(tempPath1);
+                string managerPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), s_iBuddyProgramPath);
+                ProcessStartInfo psi = new ProcessStartInfo(managerPath);
                 psi.UseShellExecute = false;
                 Process.Start(psi);
             }

@@ -10,13 +10,13 @@ namespace com.talnelin.MotorBuddy.Model
     // Reads and writes the model definitions in the BuddyConfig.zip of the user's profile folder.
     public static class ConfigurationLoader
     {
-        public const string CONFILE_FILE = "BuddyConfig.zip";
+        public const string CONFIG_FILE = "BuddyConfig.zip";
 
         private static BuddySettings s_settings;
 
         private static string ProfileConfigPath
         {
-            get { return Path.Combine(ResourceUtility.GetBuddyProfileStorePath(), CONFILE_FILE); }
+            get { return Path.Combine(ResourceUtility.GetBuddyProfileStorePath(), CONFIG_FILE); }
         }
 
         public static BuddySettings GetBuddySettings()
