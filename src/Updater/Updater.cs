@@ -45,7 +45,6 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
                 throw new Exception("Insufficient permission to update.");
             }
             BuddyModelDef result = null;
-            BuddySettings bsLocal = ConfigurationLoader.GetBuddySettings();
             BuddyModelDef localDef = ConfigurationLoader.GetBuddySettings().GetBuddyModelDef(vid, pid);
             if (localDef != null)
             {
@@ -143,7 +142,6 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
             {
                 return null;
             }
-            BuddySettings bsLocal = ConfigurationLoader.GetBuddySettings();
             string updateUrl = UpdateInfoOnServer.GetSettings().GetNewDeviceDefUrl(vid, pid, currentVersion);
             if (updateUrl == null)
             {
@@ -194,8 +192,6 @@ namespace com.talnelin.MotorBuddy.BuddyUpdater
                     return 0;
                 }
             }
-
-            string tempPath = Path.GetDirectoryName(Application.ExecutablePath);
 
             if (UpdateInfoOnServer.GetSettings() == null)
             {
