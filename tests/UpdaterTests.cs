@@ -89,7 +89,6 @@ public class UpdaterTests
         }
     }
 
-    // Job 1.
     [Fact]
     public void StartCopiesShippedConfigurationIntoProfileUnlessActivated()
     {
@@ -116,7 +115,7 @@ public class UpdaterTests
         Assert.Equal("1", RegistryAccess.GetStringRegistryValue("Activate", null));
     }
 
-    // Jobs 2 and 5: a newer package is installed, the manager started, and the next 30 days go without a check.
+    // A newer package is installed, the manager started, and the next 30 days go without a check.
     [Fact]
     public void UpdateCheckRunsNewerInstallerThenStartsManagerAndWaitsThirtyDays()
     {
@@ -133,7 +132,7 @@ public class UpdaterTests
         Assert.Equal(requests, s_requests);
     }
 
-    // Job 3, and job 2 without an installed version: the definitions are refreshed, but no package is fetched.
+    // Without an installed version the definitions are refreshed, but no package is fetched.
     // A device the server does not list, ahead of the shipped one, is passed over.
     [Fact]
     public void CheckWithoutInstalledVersionRefreshesModelDefinitionsOnly()
@@ -162,7 +161,7 @@ public class UpdaterTests
         Assert.Equal("", RegistryAccess.GetStringRegistryValue("LastUpdateTime", null));
     }
 
-    // Job 4, in this process: the first use of ConfigurationLoader here reads the shipped definitions.
+    // Runs in this process, where the first use of ConfigurationLoader reads the shipped definitions.
     [Fact]
     public void ModelDefinitionIsLocalUnlessForcedAndUnknownDevicesAreIgnored()
     {
@@ -184,7 +183,6 @@ public class UpdaterTests
         Assert.Null(updater.GetModelDefinition("1130", "0099", false));
     }
 
-    // Job 6.
     [Fact]
     public void UpdateSettingsComeFromResourceAndRegistry()
     {
